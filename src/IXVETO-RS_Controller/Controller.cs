@@ -4,7 +4,7 @@ namespace LORVAVIA
 {
     public delegate void OnSerialPortChangeHandler(string portName);
 
-    class Controller
+    partial class Controller
     {
         public event OnSerialPortChangeHandler OnSerialPortChange;
 

@@ -13,12 +13,20 @@ namespace LORVAVIA
     using System.Net.Sockets;
     using System.Windows.Forms;
 
-    class Controller : IDisposable
+    partial class Controller : IDisposable
     {
         private static string NETREQ_LIST = "LIST";
         private static string NETREQ_END_LIST = "<999ENDOFLIST>";
         private static string NETREQ_LED = "LED";
         private static string NETREQ_COMMAND = "COMMAND";
+
+        public Controller()
+        {
+            this.m_serialPort = new SerialPort();
+            this.m_keyConfig = new CShortcutKeyConfig();
+            this.m_dataModel = new DataModel();
+            this.m_tcpPort = 50001;
+        }
 
         public bool Init()
         {
