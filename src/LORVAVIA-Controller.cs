@@ -524,7 +524,7 @@ namespace IxmeLin {
       str = "";
       while (!str.Contains("Y")) {
         if (timeout++ >= 100) break;
-        str = port.ReadExisting();
+        if (0 < port.BytesToRead) str = port.ReadExisting();
         Thread.Sleep(1);
       }
       if (100 <= timeout) {

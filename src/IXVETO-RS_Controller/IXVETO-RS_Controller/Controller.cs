@@ -362,7 +362,7 @@ namespace LORVAVIA
                 if (100 <= cnt++) {
                     break;
                 }
-                receive = this.m_serialPort.ReadExisting();
+                if (0 < this.m_serialPort.BytesToRead) receive = this.m_serialPort.ReadExisting();
                 System.Threading.Thread.Sleep(1);
             }
             Debug.Print("[{0}]ret {1} cnt {2}", (int) 0x1e0, receive, cnt);
@@ -381,7 +381,7 @@ namespace LORVAVIA
                 if (100 <= cnt++) {
                     break;
                 }
-                receive = this.m_serialPort.ReadExisting();
+                if (0 < this.m_serialPort.BytesToRead) receive = this.m_serialPort.ReadExisting();
                 System.Threading.Thread.Sleep(1);
             }
             Debug.Print("[{0}]ret {1} cnt {2}", (int) 0x1f6, receive, cnt);
@@ -394,7 +394,7 @@ namespace LORVAVIA
                 if (1000 <= cnt++) {
                     break;
                 }
-                receive = receive + this.m_serialPort.ReadExisting();
+                if (0 < this.m_serialPort.BytesToRead) receive = receive + this.m_serialPort.ReadExisting();
                 Debug.Print(receive + cnt);
                 System.Threading.Thread.Sleep(1);
             }
@@ -427,7 +427,7 @@ namespace LORVAVIA
                     if (1000 <= cnt++) {
                         break;
                     }
-                    receive = this.m_serialPort.ReadExisting();
+                    if (0 < this.m_serialPort.BytesToRead) receive = this.m_serialPort.ReadExisting();
                     System.Threading.Thread.Sleep(1);
                 }
                 if (1000 <= cnt) {

@@ -1,0 +1,212 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using NUnit.Framework;
+using LORVAVIA;
+
+namespace IxmeLin.Tests
+{
+  // The device stand-in (stubs/ixveto-device) on its pseudo-terminal, read line by line.
+  class DeviceStandIn : IDisposable
+  {
+    readonly Process m_process = new Process();
+    readonly BlockingCollection<string> m_lines = new BlockingCollection<string>();
+    public readonly string PortName;
+
+    public DeviceStandIn()
+    {
+      string dir = TestContext.CurrentContext.TestDirectory;
+      while (!File.Exists(Path.Combine(dir, "stubs", "ixveto-device"))) dir = Path.GetDirectoryName(dir);
+      m_process.StartInfo = new ProcessStartInfo(Path.Combine(dir, "stubs", "ixveto-device")) {
+        UseShellExecute = false, RedirectStandardOutput = true };
+      m_process.OutputDataReceived += (s, e) => { if (e.Data != null) m_lines.Add(e.Data); };
+      m_process.Start();
+      m_process.BeginOutputReadLine();
+      PortName = NextLine();
+    }
+
+    public string NextLine()
+    {
+      string line;
+      Assert.IsTrue(m_lines.TryTake(out line, 5000), "the stand-in printed nothing");
+      return line;
+    }
+
+    public void Pause()
+    {
+      Process.Start("kill", "-STOP " + m_process.Id).WaitForExit();
+    }
+
+    public void Dispose()
+    {
+      m_process.Kill();
+    }
+  }
+
+  [TestFixture]
+  public class DeviceTests
+  {
+    DeviceStandIn m_device;
+
+    [OneTimeSetUp]
+    public void StartDevice() { m_device = new DeviceStandIn(); }
+
+    [OneTimeTearDown]
+    public void StopDevice() { m_device.Dispose(); }
+
+    internal static T Find<T>(Control parent, string name) where T : Control
+    {
+      return (T)parent.Controls.Find(name, true)[0];
+    }
+
+    internal static Controller ControllerOf(FormMain form)
+    {
+      return (Controller)typeof(FormMain).GetField("m_controller", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+    }
+
+    internal static RSCommand Pattern(string name, int outPort, Keys key)
+    {
+      RSCommand cmd = new RSCommand();
+      cmd.SetName(name);
+      cmd.SetOutPort(outPort);
+      cmd.ShortcutKey = key;
+      for (int i = 0; i < RSCommand.COMMAND_SIZE; i++) cmd.Push((byte)((i + outPort) % 64)); // no 'E' (0x45)
+      return cmd;
+    }
+
+    internal static string Hex(byte[] data)
+    {
+      return string.Join(" ", data.Select(b => b.ToString("x2")));
+    }
+
+    FormMain OpenForm(params RSCommand[] commands)
+    {
+      FormMain form = new FormMain();
+      form.Show();
+      Assert.IsTrue(ControllerOf(form).OpenSerialPort(m_device.PortName, false));
+      foreach (RSCommand cmd in commands) ControllerOf(form).GetDataModel().Add(cmd);
+      Application.DoEvents();
+      return form;
+    }
+
+    [Test]
+    public void StartOpensThePortAndImportsTheCommandsOfTheSettingsFile()
+    {
+      string commandFile = Path.GetFullPath("start-commands.xml");
+      string settings = Path.GetFileNameWithoutExtension(Environment.GetCommandLineArgs()[0]) + ".xml";
+      Controller exporter = new Controller();
+      exporter.GetDataModel().Add(Pattern("tv", 2, Keys.None));
+      exporter.Export(commandFile);
+      File.WriteAllText(settings, "<Config><Initialize><Port>" + m_device.PortName + "</Port>"
+                                + "<RS-Command>" + commandFile + "</RS-Command></Initialize></Config>");
+      try {
+        using (FormMain form = new FormMain()) {
+          form.Show();
+          Application.DoEvents();
+          Assert.AreEqual("SerialPort:" + m_device.PortName, Find<TextBox>(form, "textBoxConnection").Text);
+          Assert.AreEqual("IXVETO-RS Controller - Local Mode -", form.Text);
+          Assert.AreEqual("tv", Find<ListBox>(form, "listData").Text);
+        }
+      } finally {
+        File.Delete(settings);
+        File.Delete(commandFile);
+      }
+    }
+
+    [Test]
+    public void ConnectDialogOpensTheTypedPort()
+    {
+      using (FormMain form = new FormMain())
+      using (Timer user = new Timer()) {
+        form.Show();
+        bool clicked = false;
+        user.Tick += (s, e) => {
+          DlgOpen dlg = Application.OpenForms.OfType<DlgOpen>().FirstOrDefault(d => d.Visible);
+          if (dlg == null) return;
+          if (clicked) { dlg.Close(); return; } // it stayed open: the test fails rather than waits
+          clicked = true;
+          Find<ComboBox>(dlg, "comboPort").Text = m_device.PortName;
+          Find<Button>(dlg, "btnOK").PerformClick();
+        };
+        user.Start();
+
+        Find<Button>(form, "btnConnect").PerformClick();
+        Application.DoEvents();
+
+        Assert.IsTrue(ControllerOf(form).IsLocal());
+        Assert.AreEqual("SerialPort:" + m_device.PortName, Find<TextBox>(form, "textBoxConnection").Text);
+      }
+    }
+
+    [Test]
+    public void LedLightsTheDeviceAndFailsWhenNothingAnswers()
+    {
+      using (FormMain form = OpenForm()) {
+        Assert.IsTrue(ControllerOf(form).SendLED());
+        Assert.AreEqual("LED", m_device.NextLine());
+      }
+      using (DeviceStandIn silent = new DeviceStandIn()) {
+        silent.Pause();
+        Controller controller = new Controller();
+        Assert.IsTrue(controller.OpenSerialPort(silent.PortName, false));
+        Assert.IsFalse(controller.SendLED());
+        controller.CloseConnection();
+      }
+    }
+
+    [Test]
+    public void ReceiveAddsTheCommandTheDeviceSends()
+    {
+      RSCommand sent = Pattern("sent", 2, Keys.None);
+      using (FormMain form = OpenForm(sent)) {
+        ControllerOf(form).Send(0, 2);
+        StringAssert.StartsWith("send port 2:", m_device.NextLine());
+        ControllerOf(form).Clear();
+        Find<RadioButton>(form, "radioOutPort3").Checked = true;
+
+        Find<Button>(form, "btnReceive").PerformClick();
+
+        Assert.AreEqual("receive", m_device.NextLine());
+        RSCommand got = ControllerOf(form).GetDataModel().Single();
+        Assert.AreEqual("command_0", got.GetName());
+        Assert.AreEqual(3, got.GetOutPort());
+        CollectionAssert.AreEqual(sent.Get(), got.Get());
+        Assert.AreEqual(0, Find<ListBox>(form, "listData").SelectedIndex);
+      }
+    }
+
+    [Test]
+    public void SendWritesTheSelectedOutPortAndTheBytes()
+    {
+      RSCommand cmd = Pattern("tv", 2, Keys.None);
+      using (FormMain form = OpenForm(Pattern("other", 1, Keys.None), cmd)) {
+        Find<ListBox>(form, "listData").SelectedIndex = 1;
+        Assert.IsTrue(Find<RadioButton>(form, "radioOutPort2").Checked, "a selected command shows its port");
+        Find<RadioButton>(form, "radioOutPort3").Checked = true;
+
+        Find<Button>(form, "btnSend").PerformClick();
+
+        Assert.AreEqual("send port 3: " + Hex(cmd.Get()), m_device.NextLine());
+      }
+    }
+
+    [Test]
+    public void ShortcutSendsItsCommandOnTheCommandsOwnPort()
+    {
+      RSCommand cmd = Pattern("light", 4, Keys.Control | Keys.A);
+      using (FormMain form = OpenForm(Pattern("other", 1, Keys.A), cmd)) {
+        Find<ListBox>(form, "listData").SelectedIndex = 0;
+
+        Assert.IsTrue(ControllerOf(form).ExecuteShortcutKey(new KeyEventArgs(Keys.Control | Keys.A)));
+
+        Assert.AreEqual("send port 4: " + Hex(cmd.Get()), m_device.NextLine());
+        Assert.AreEqual(1, Find<ListBox>(form, "listData").SelectedIndex);
+        Assert.IsTrue(Find<RadioButton>(form, "radioOutPort4").Checked);
+      }
+    }
+  }
+}
