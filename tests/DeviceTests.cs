@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using NUnit.Framework;
 using LORVAVIA;
@@ -31,8 +33,9 @@ namespace IxmeLin.Tests
 
     public string NextLine()
     {
-      string line;
-      Assert.IsTrue(m_lines.TryTake(out line, 5000), "the stand-in printed nothing");
+      string line = null;
+      DeviceTests.PumpUntil(() => m_lines.TryTake(out line));
+      Assert.IsNotNull(line, "the stand-in printed nothing");
       return line;
     }
 
@@ -57,6 +60,16 @@ namespace IxmeLin.Tests
 
     [OneTimeTearDown]
     public void StopDevice() { m_device.Dispose(); }
+
+    // lets the forms handle their messages (a server's client requests among them) while a test waits
+    internal static void PumpUntil(Func<bool> done)
+    {
+      DateTime end = DateTime.Now.AddSeconds(5);
+      while (!done() && DateTime.Now < end) {
+        Application.DoEvents();
+        Thread.Sleep(1);
+      }
+    }
 
     internal static T Find<T>(Control parent, string name) where T : Control
     {
@@ -121,7 +134,7 @@ namespace IxmeLin.Tests
     public void ConnectDialogOpensTheTypedPort()
     {
       using (FormMain form = new FormMain())
-      using (Timer user = new Timer()) {
+      using (System.Windows.Forms.Timer user = new System.Windows.Forms.Timer()) {
         form.Show();
         bool clicked = false;
         user.Tick += (s, e) => {
@@ -206,6 +219,34 @@ namespace IxmeLin.Tests
         Assert.AreEqual("send port 4: " + Hex(cmd.Get()), m_device.NextLine());
         Assert.AreEqual(1, Find<ListBox>(form, "listData").SelectedIndex);
         Assert.IsTrue(Find<RadioButton>(form, "radioOutPort4").Checked);
+      }
+    }
+
+    [Test]
+    public void ClientGetsTheServersListAndSendsThroughIt()
+    {
+      RSCommand cmd = Pattern("light", 4, Keys.None);
+      using (FormMain server = OpenForm()) {
+        ControllerOf(server).GetDataModel().Add(Pattern("tv", 2, Keys.None));
+        ControllerOf(server).GetDataModel().Add(cmd);
+        Assert.IsTrue(ControllerOf(server).OpenSerialPort(m_device.PortName, true));
+
+        Controller client = new Controller();
+        Task<bool> connect = Task.Run(() => client.ConnectTo("127.0.0.1"));
+        PumpUntil(() => connect.IsCompleted);
+        Assert.IsTrue(connect.Result);
+        Assert.IsTrue(client.IsClient());
+        CollectionAssert.AreEqual(new[] { "tv", "light" }, client.GetDataModel().Select(c => c.GetName()));
+        Assert.AreEqual("IXVETO-RS Controller - Server Mode -", server.Text);
+        Assert.AreEqual("SerialPort:" + m_device.PortName + " Client:127.0.0.1 connected.", Find<TextBox>(server, "textBoxConnection").Text);
+
+        Assert.IsTrue(client.Send(1, 3));
+
+        Assert.AreEqual("send port 4: " + Hex(cmd.Get()), m_device.NextLine());
+        TextBox status = Find<TextBox>(server, "textBoxRetCode");
+        PumpUntil(() => status.Text.EndsWith("done"));
+        Assert.AreEqual("Request:COMMAND,light ... done", status.Text);
+        client.CloseConnection();
       }
     }
   }
