@@ -112,6 +112,7 @@ class CShortcutKeyConfig
         if (keyName.Equals("backspace", StringComparison.OrdinalIgnoreCase)) { return Keys.Back; }
         if (keyName.Equals("backspace", StringComparison.OrdinalIgnoreCase)) { return Keys.Back; }
         if (keyName.Equals("bs", StringComparison.OrdinalIgnoreCase)) { return Keys.Back; }
+        if (keyName.Equals("back", StringComparison.OrdinalIgnoreCase)) { return Keys.Back; }
         if (keyName.Equals("↑", StringComparison.OrdinalIgnoreCase)) { return Keys.Up; }
         if (keyName.Equals("up", StringComparison.OrdinalIgnoreCase)) { return Keys.Up; }
         if (keyName.Equals("↓", StringComparison.OrdinalIgnoreCase)) { return Keys.Down; }
@@ -130,6 +131,8 @@ class CShortcutKeyConfig
         if (keyName.Equals("end", StringComparison.OrdinalIgnoreCase)) { return Keys.End; }
         if (keyName.Equals("pageup", StringComparison.OrdinalIgnoreCase)) { return Keys.Prior; }
         if (keyName.Equals("pagedown", StringComparison.OrdinalIgnoreCase)) { return Keys.Next; }
+        if (keyName.Equals("prior", StringComparison.OrdinalIgnoreCase)) { return Keys.Prior; }
+        if (keyName.Equals("next", StringComparison.OrdinalIgnoreCase)) { return Keys.Next; }
         if (keyName.Equals("escape", StringComparison.OrdinalIgnoreCase)) { return Keys.Escape; }
         if (keyName.Equals("esc", StringComparison.OrdinalIgnoreCase)) { return Keys.Escape; }
         if (keyName.Equals("space", StringComparison.OrdinalIgnoreCase)) { return Keys.Space; }
@@ -174,6 +177,16 @@ class CShortcutKeyConfig
         if (keyName.Equals("7", StringComparison.OrdinalIgnoreCase)) { return Keys.D7; }
         if (keyName.Equals("8", StringComparison.OrdinalIgnoreCase)) { return Keys.D8; }
         if (keyName.Equals("9", StringComparison.OrdinalIgnoreCase)) { return Keys.D9; }
+        if (keyName.Equals("d0", StringComparison.OrdinalIgnoreCase)) { return Keys.D0; }
+        if (keyName.Equals("d1", StringComparison.OrdinalIgnoreCase)) { return Keys.D1; }
+        if (keyName.Equals("d2", StringComparison.OrdinalIgnoreCase)) { return Keys.D2; }
+        if (keyName.Equals("d3", StringComparison.OrdinalIgnoreCase)) { return Keys.D3; }
+        if (keyName.Equals("d4", StringComparison.OrdinalIgnoreCase)) { return Keys.D4; }
+        if (keyName.Equals("d5", StringComparison.OrdinalIgnoreCase)) { return Keys.D5; }
+        if (keyName.Equals("d6", StringComparison.OrdinalIgnoreCase)) { return Keys.D6; }
+        if (keyName.Equals("d7", StringComparison.OrdinalIgnoreCase)) { return Keys.D7; }
+        if (keyName.Equals("d8", StringComparison.OrdinalIgnoreCase)) { return Keys.D8; }
+        if (keyName.Equals("d9", StringComparison.OrdinalIgnoreCase)) { return Keys.D9; }
         if (keyName.Equals("f1", StringComparison.OrdinalIgnoreCase)) { return Keys.F1; }
         if (keyName.Equals("f2", StringComparison.OrdinalIgnoreCase)) { return Keys.F2; }
         if (keyName.Equals("f3", StringComparison.OrdinalIgnoreCase)) { return Keys.F3; }
@@ -277,6 +290,7 @@ class CShortcutKeyConfig
         }
         m_transList.Add("backspace", Keys.Back);
         m_transList.Add("bs", Keys.Back);
+        m_transList.Add("back", Keys.Back);
         m_transList.Add("↑", Keys.Up);
         m_transList.Add("up", Keys.Up);
         m_transList.Add("↓", Keys.Down);
@@ -295,6 +309,8 @@ class CShortcutKeyConfig
         m_transList.Add("end", Keys.End);
         m_transList.Add("pageup", Keys.Prior);
         m_transList.Add("pagedown", Keys.Next);
+        m_transList.Add("prior", Keys.Prior);
+        m_transList.Add("next", Keys.Next);
         m_transList.Add("escape", Keys.Escape);
         m_transList.Add("esc", Keys.Escape);
         m_transList.Add("space", Keys.Space);
@@ -339,6 +355,16 @@ class CShortcutKeyConfig
         m_transList.Add("7", Keys.D7);
         m_transList.Add("8", Keys.D8);
         m_transList.Add("9", Keys.D9);
+        m_transList.Add("d0", Keys.D0);
+        m_transList.Add("d1", Keys.D1);
+        m_transList.Add("d2", Keys.D2);
+        m_transList.Add("d3", Keys.D3);
+        m_transList.Add("d4", Keys.D4);
+        m_transList.Add("d5", Keys.D5);
+        m_transList.Add("d6", Keys.D6);
+        m_transList.Add("d7", Keys.D7);
+        m_transList.Add("d8", Keys.D8);
+        m_transList.Add("d9", Keys.D9);
         m_transList.Add("f1", Keys.F1);
         m_transList.Add("f2", Keys.F2);
         m_transList.Add("f3", Keys.F3);

@@ -425,7 +425,7 @@ namespace IxmeLin
                 & ~Keys.Control
                 & ~Keys.Shift;
             
-            int normal_idx = this.comboKey.FindString(keyWOModifier.ToString());
+            int normal_idx = this.comboKey.FindStringExact(keyWOModifier.ToString());
             if(0 <= normal_idx && normal_idx < this.comboKey.Items.Count)
                 this.comboKey.SelectedIndex = normal_idx;
 
