@@ -8,22 +8,12 @@ namespace IxmeLin.Tests
   [TestFixture]
   public class CommandListTests
   {
-    static RSCommand MakeCommand(string name, int outPort, Keys key, byte seed)
-    {
-      RSCommand cmd = new RSCommand();
-      cmd.SetName(name);
-      cmd.SetOutPort(outPort);
-      cmd.ShortcutKey = key;
-      for (int i = 0; i < RSCommand.COMMAND_SIZE; i++) cmd.Push((byte)(seed + i));
-      return cmd;
-    }
-
     [Test]
     public void ExportedListImportsWithSameCommands()
     {
       Controller exporter = new Controller();
-      exporter.GetDataModel().Add(MakeCommand("tv power", 3, Keys.Control | Keys.Shift | Keys.F5, 7));
-      exporter.GetDataModel().Add(MakeCommand("light", 2, Keys.Alt | Keys.Z, 200));
+      exporter.GetDataModel().Add(DeviceTests.Pattern("tv power", 3, Keys.Control | Keys.Shift | Keys.F5));
+      exporter.GetDataModel().Add(DeviceTests.Pattern("light", 2, Keys.Alt | Keys.Z));
       string file = Path.GetTempFileName();
       try {
         exporter.Export(file);
@@ -48,8 +38,8 @@ namespace IxmeLin.Tests
     public void SetCommandNameRefusesAnotherCommandsName()
     {
       Controller controller = new Controller();
-      controller.GetDataModel().Add(MakeCommand("a", 1, Keys.None, 0));
-      controller.GetDataModel().Add(MakeCommand("b", 1, Keys.None, 0));
+      controller.GetDataModel().Add(DeviceTests.Pattern("a", 1, Keys.None));
+      controller.GetDataModel().Add(DeviceTests.Pattern("b", 1, Keys.None));
 
       Assert.IsFalse(controller.SetCommandName(1, "a"));
       Assert.AreEqual("b", controller.GetDataModel()[1].GetName());
