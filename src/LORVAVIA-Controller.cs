@@ -45,6 +45,7 @@ namespace IxmeLin {
 
     LORVAVIA.Controller m_controller;
     DlgOpen            m_dlgOpen;
+    int                m_pressedIndex = -1;
 
     public FormMain()
     {
@@ -666,6 +667,7 @@ namespace IxmeLin {
       int idx;
       Point p = e.Location;
       idx = listData.IndexFromPoint(p);
+      m_pressedIndex = idx;
       if (0 <= idx && idx < listData.Items.Count) {
         listData.SetSelected(idx, true);
 			}
@@ -762,6 +764,7 @@ namespace IxmeLin {
       ListBox.SelectedObjectCollection col = null;
 
       if (e.Data.GetDataPresent(typeof(ListBox.SelectedObjectCollection))) {
+        if (0 <= m_pressedIndex && m_pressedIndex < listData.Items.Count) listData.SetSelected(m_pressedIndex, true);
         Point cp = new Point(e.X, e.Y);
         Point mp = listData.PointToClient(cp);
         idx = listData.IndexFromPoint(mp);
