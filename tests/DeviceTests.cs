@@ -96,12 +96,19 @@ namespace IxmeLin.Tests
       return string.Join(" ", data.Select(b => b.ToString("x2")));
     }
 
-    FormMain OpenForm(params RSCommand[] commands)
+    internal static FormMain ShowForm(params RSCommand[] commands)
     {
       FormMain form = new FormMain();
       form.Show();
-      Assert.IsTrue(ControllerOf(form).OpenSerialPort(m_device.PortName, false));
       foreach (RSCommand cmd in commands) ControllerOf(form).GetDataModel().Add(cmd);
+      Application.DoEvents();
+      return form;
+    }
+
+    FormMain OpenForm(params RSCommand[] commands)
+    {
+      FormMain form = ShowForm(commands);
+      Assert.IsTrue(ControllerOf(form).OpenSerialPort(m_device.PortName, false));
       Application.DoEvents();
       return form;
     }

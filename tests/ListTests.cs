@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using NUnit.Framework;
-using LORVAVIA;
 
 namespace IxmeLin.Tests
 {
@@ -12,15 +11,6 @@ namespace IxmeLin.Tests
   [TestFixture]
   public class ListTests
   {
-    static FormMain OpenForm(params RSCommand[] commands)
-    {
-      FormMain form = new FormMain();
-      form.Show();
-      foreach (RSCommand cmd in commands) DeviceTests.ControllerOf(form).GetDataModel().Add(cmd);
-      Application.DoEvents();
-      return form;
-    }
-
     static void Raise(ListBox list, string handler, EventArgs e)
     {
       typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(list, new object[] { e });
@@ -35,7 +25,7 @@ namespace IxmeLin.Tests
     [Test]
     public void DropMovesThePressedCommandOntoTheTargetRow()
     {
-      using (FormMain form = OpenForm(DeviceTests.Pattern("a", 1, Keys.None), DeviceTests.Pattern("b", 1, Keys.None), DeviceTests.Pattern("c", 1, Keys.None))) {
+      using (FormMain form = DeviceTests.ShowForm(DeviceTests.Pattern("a", 1, Keys.None), DeviceTests.Pattern("b", 1, Keys.None), DeviceTests.Pattern("c", 1, Keys.None))) {
         ListBox list = DeviceTests.Find<ListBox>(form, "listData");
         Point pressed = RowCentre(list, 1);
         Raise(list, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, pressed.X, pressed.Y, 0));
@@ -52,7 +42,7 @@ namespace IxmeLin.Tests
     [Test]
     public void DeleteRemovesTheSelectedCommand()
     {
-      using (FormMain form = OpenForm(DeviceTests.Pattern("a", 1, Keys.None), DeviceTests.Pattern("b", 1, Keys.None))) {
+      using (FormMain form = DeviceTests.ShowForm(DeviceTests.Pattern("a", 1, Keys.None), DeviceTests.Pattern("b", 1, Keys.None))) {
         ListBox list = DeviceTests.Find<ListBox>(form, "listData");
         list.SelectedIndex = 0;
 
@@ -65,7 +55,7 @@ namespace IxmeLin.Tests
     [Test]
     public void PointerOverACommandShowsItsShortcutKey()
     {
-      using (FormMain form = OpenForm(DeviceTests.Pattern("a", 1, Keys.None), DeviceTests.Pattern("b", 1, Keys.Control | Keys.A))) {
+      using (FormMain form = DeviceTests.ShowForm(DeviceTests.Pattern("a", 1, Keys.None), DeviceTests.Pattern("b", 1, Keys.Control | Keys.A))) {
         ListBox list = DeviceTests.Find<ListBox>(form, "listData");
         Point over = RowCentre(list, 1);
 
