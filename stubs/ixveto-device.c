@@ -6,11 +6,14 @@
  *   't' port 240-bytes       -> 'Y', 'Y', prints the port and the bytes (hex), 'E'
  *   'r'                      -> 'Y', a pause, then 'S' + the last 240 bytes sent with 't'
  *                               (zeros before the first) + 'E'
+ * Started with -together it answers 'r' with the 'Y' and the frame in one write;
+ * with -cut it stops halfway through the frame.
  */
 #define _GNU_SOURCE
 #include <fcntl.h>
 #include <stdio.h>
 #include <stdlib.h>
+#include <string.h>
 #include <termios.h>
 #include <unistd.h>
 
@@ -32,9 +35,10 @@ static void put(const void *buf, size_t n)
 		perror("write");
 }
 
-int main(void)
+int main(int argc, char **argv)
 {
-	unsigned char data[COMMAND_SIZE] = { 0 };
+	const char *mode = argc > 1 ? argv[1] : "";
+	unsigned char data[COMMAND_SIZE] = { 0 }, frame[COMMAND_SIZE + 3];
 	struct termios tio;
 	int slave, i;
 	char port;
@@ -72,11 +76,17 @@ int main(void)
 			put("E", 1);
 			break;
 		case 'r':
-			put("Y", 1);
-			usleep(200000);
-			put("S", 1);
-			put(data, COMMAND_SIZE);
-			put("E", 1);
+			frame[0] = 'Y';
+			frame[1] = 'S';
+			memcpy(frame + 2, data, COMMAND_SIZE);
+			frame[COMMAND_SIZE + 2] = 'E';
+			if (!strcmp(mode, "-together")) {
+				put(frame, sizeof frame);
+			} else {
+				put(frame, 1);
+				usleep(200000);
+				put(frame + 1, strcmp(mode, "-cut") ? sizeof frame - 1 : COMMAND_SIZE / 2);
+			}
 			printf("receive\n");
 			break;
 		}
