@@ -525,10 +525,10 @@ namespace IxmeLin {
       str = "";
       while (!str.Contains("Y")) {
         if (timeout++ >= 100) break;
-        if (0 < port.BytesToRead) str = port.ReadExisting();
+        if (0 < port.BytesToRead) str = ((char)port.ReadByte()).ToString();
         Thread.Sleep(1);
       }
-      if (100 <= timeout) {
+      if (!str.Contains("Y")) {
         MessageBox.Show("port read timeout");
         return;
       }
@@ -545,18 +545,27 @@ namespace IxmeLin {
         return;
       }
       cmd = new RSCommand();
-      for (i = 0; i < 240; i++) {
-        data = port.ReadByte();
-        Debug.WriteLine("[" + i + "] " + data);
-        if (data == 'E') {
-          MessageBox.Show("Read Data  error");
-          setAllControlEnabled(true);
-          return;
+      port.ReadTimeout = 1000;
+      try {
+        for (i = 0; i < 240; i++) {
+          data = port.ReadByte();
+          Debug.WriteLine("[" + i + "] " + data);
+          if (data < 0) {
+            MessageBox.Show("Read Data  error");
+            setAllControlEnabled(true);
+            return;
+          }
+          cmd.Push((byte)data);
         }
-        cmd.Push((byte)data);
-      }
 
-      data = port.ReadByte();
+        data = port.ReadByte();
+      } catch (TimeoutException) {
+        MessageBox.Show("port read timeout");
+        setAllControlEnabled(true);
+        return;
+      } finally {
+        port.ReadTimeout = SerialPort.InfiniteTimeout;
+      }
       if (data != 'E') {
         MessageBox.Show("Read Data S error");
         setAllControlEnabled(true);
@@ -635,6 +644,7 @@ namespace IxmeLin {
         if (dlg.ShowDialog(this) == DialogResult.OK) {
           Debug.WriteLine("prop;" + dlg.textName.Text);
         }
+        dlg.Dispose();
       }
     }
 

@@ -1,4 +1,6 @@
 using System.IO;
+using System.Text;
+using System.Xml;
 using System.Windows.Forms;
 using NUnit.Framework;
 using LORVAVIA;
@@ -15,22 +17,31 @@ namespace IxmeLin.Tests
       exporter.GetDataModel().Add(DeviceTests.Pattern("tv power", 3, Keys.Control | Keys.Shift | Keys.F5));
       exporter.GetDataModel().Add(DeviceTests.Pattern("light", 2, Keys.Alt | Keys.Z));
       string file = Path.GetTempFileName();
+      string plain = Path.GetTempFileName();
       try {
         exporter.Export(file);
-        Controller importer = new Controller();
-        importer.Import(file);
+        using (XmlTextWriter writer = new XmlTextWriter(plain, Encoding.UTF8)) { // no whitespace between the elements
+          writer.WriteStartElement("RSCommand");
+          foreach (RSCommand cmd in exporter.GetDataModel()) cmd.Save(writer);
+          writer.WriteEndElement();
+        }
+        foreach (string f in new[] { file, plain }) {
+          Controller importer = new Controller();
+          importer.Import(f);
 
-        DataModel got = importer.GetDataModel();
-        Assert.AreEqual(2, got.Count);
-        for (int i = 0; i < got.Count; i++) {
-          RSCommand expected = exporter.GetDataModel()[i];
-          Assert.AreEqual(expected.GetName(), got[i].GetName());
-          Assert.AreEqual(expected.GetOutPort(), got[i].GetOutPort());
-          Assert.AreEqual(expected.ShortcutKey, got[i].ShortcutKey);
-          CollectionAssert.AreEqual(expected.Get(), got[i].Get());
+          DataModel got = importer.GetDataModel();
+          Assert.AreEqual(2, got.Count, f);
+          for (int i = 0; i < got.Count; i++) {
+            RSCommand expected = exporter.GetDataModel()[i];
+            Assert.AreEqual(expected.GetName(), got[i].GetName());
+            Assert.AreEqual(expected.GetOutPort(), got[i].GetOutPort());
+            Assert.AreEqual(expected.ShortcutKey, got[i].ShortcutKey);
+            CollectionAssert.AreEqual(expected.Get(), got[i].Get());
+          }
         }
       } finally {
         File.Delete(file);
+        File.Delete(plain);
       }
     }
 

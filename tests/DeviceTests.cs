@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -12,18 +15,18 @@ using LORVAVIA;
 
 namespace IxmeLin.Tests
 {
-  // The device stand-in (stubs/ixveto-device) on its pseudo-terminal, read line by line.
+  // The device stand-in (stubs/ixveto-device) on its pseudo-terminal, read line by line; mode: -together or -cut.
   class DeviceStandIn : IDisposable
   {
     readonly Process m_process = new Process();
     readonly BlockingCollection<string> m_lines = new BlockingCollection<string>();
     public readonly string PortName;
 
-    public DeviceStandIn()
+    public DeviceStandIn(string mode = "")
     {
       string dir = TestContext.CurrentContext.TestDirectory;
       while (!File.Exists(Path.Combine(dir, "stubs", "ixveto-device"))) dir = Path.GetDirectoryName(dir);
-      m_process.StartInfo = new ProcessStartInfo(Path.Combine(dir, "stubs", "ixveto-device")) {
+      m_process.StartInfo = new ProcessStartInfo(Path.Combine(dir, "stubs", "ixveto-device"), mode) {
         UseShellExecute = false, RedirectStandardOutput = true };
       m_process.OutputDataReceived += (s, e) => { if (e.Data != null) m_lines.Add(e.Data); };
       m_process.Start();
@@ -71,6 +74,23 @@ namespace IxmeLin.Tests
       }
     }
 
+    // runs a user's step, closing the message boxes it shows; returns their texts
+    internal static List<string> ShownMessages(Action step)
+    {
+      List<string> shown = new List<string>();
+      using (System.Windows.Forms.Timer user = new System.Windows.Forms.Timer()) {
+        user.Tick += (s, e) => {
+          foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray()) {
+            shown.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
+            box.Close();
+          }
+        };
+        user.Start();
+        step();
+      }
+      return shown;
+    }
+
     internal static T Find<T>(Control parent, string name) where T : Control
     {
       return (T)parent.Controls.Find(name, true)[0];
@@ -107,8 +127,13 @@ namespace IxmeLin.Tests
 
     FormMain OpenForm(params RSCommand[] commands)
     {
+      return OpenForm(m_device, commands);
+    }
+
+    static FormMain OpenForm(DeviceStandIn device, params RSCommand[] commands)
+    {
       FormMain form = ShowForm(commands);
-      Assert.IsTrue(ControllerOf(form).OpenSerialPort(m_device.PortName, false));
+      Assert.IsTrue(ControllerOf(form).OpenSerialPort(device.PortName, false));
       Application.DoEvents();
       return form;
     }
@@ -134,6 +159,23 @@ namespace IxmeLin.Tests
       } finally {
         File.Delete(settings);
         File.Delete(commandFile);
+      }
+    }
+
+    [Test]
+    public void StartWithAnUnreachableServerOpensDisconnected()
+    {
+      string settings = Path.GetFileNameWithoutExtension(Environment.GetCommandLineArgs()[0]) + ".xml";
+      File.WriteAllText(settings, "<Config><Initialize><Server>127.0.0.1</Server></Initialize></Config>"); // nothing listens
+      try {
+        using (FormMain form = new FormMain()) {
+          List<string> shown = ShownMessages(() => { form.Show(); Application.DoEvents(); });
+
+          StringAssert.StartsWith("failed to connect server.", shown.Single());
+          Assert.AreEqual("Disonnected", Find<TextBox>(form, "textBoxConnection").Text);
+        }
+      } finally {
+        File.Delete(settings);
       }
     }
 
@@ -178,24 +220,40 @@ namespace IxmeLin.Tests
       }
     }
 
-    [Test]
-    public void ReceiveAddsTheCommandTheDeviceSends()
+    [TestCase("")]
+    [TestCase("-together")] // the 'Y' and the frame in one read
+    public void ReceiveAddsTheCommandTheDeviceSends(string mode)
     {
       RSCommand sent = Pattern("sent", 2, Keys.None);
-      using (FormMain form = OpenForm(sent)) {
+      sent.Get()[7] = (byte)'E'; // a data byte equal to the end marker
+      using (DeviceStandIn device = new DeviceStandIn(mode))
+      using (FormMain form = OpenForm(device, sent)) {
         ControllerOf(form).Send(0, 2);
-        StringAssert.StartsWith("send port 2:", m_device.NextLine());
+        StringAssert.StartsWith("send port 2:", device.NextLine());
         ControllerOf(form).Clear();
         Find<RadioButton>(form, "radioOutPort3").Checked = true;
 
-        Find<Button>(form, "btnReceive").PerformClick();
+        CollectionAssert.IsEmpty(ShownMessages(() => Find<Button>(form, "btnReceive").PerformClick()));
 
-        Assert.AreEqual("receive", m_device.NextLine());
+        Assert.AreEqual("receive", device.NextLine());
         RSCommand got = ControllerOf(form).GetDataModel().Single();
         Assert.AreEqual("command_0", got.GetName());
         Assert.AreEqual(3, got.GetOutPort());
         CollectionAssert.AreEqual(sent.Get(), got.Get());
         Assert.AreEqual(0, Find<ListBox>(form, "listData").SelectedIndex);
+      }
+    }
+
+    [Test]
+    public void ReceiveGivesUpWhenTheDeviceStopsPartway()
+    {
+      using (DeviceStandIn device = new DeviceStandIn("-cut"))
+      using (FormMain form = OpenForm(device)) {
+        List<string> shown = ShownMessages(() => Find<Button>(form, "btnReceive").PerformClick());
+
+        CollectionAssert.AreEqual(new[] { "port read timeout" }, shown);
+        CollectionAssert.IsEmpty(ControllerOf(form).GetDataModel());
+        Assert.IsTrue(Find<Button>(form, "btnReceive").Enabled);
       }
     }
 
@@ -255,6 +313,41 @@ namespace IxmeLin.Tests
         Assert.AreEqual("Request:COMMAND,light ... done", status.Text);
         client.CloseConnection();
       }
+    }
+
+    [Test]
+    public void ConnectEndsWhenTheServerClosesBeforeTheEndOfTheList()
+    {
+      TcpListener server = new TcpListener(IPAddress.Loopback, 50001);
+      server.Start();
+      try {
+        Controller client = new Controller();
+        Task<bool> connect = Task.Run(() => client.ConnectTo("127.0.0.1"));
+        using (TcpClient accepted = server.AcceptTcpClient()) {
+          Assert.AreEqual("LIST", new StreamReader(accepted.GetStream()).ReadLine());
+          StreamWriter writer = new StreamWriter(accepted.GetStream());
+          writer.WriteLine("<RSCommand>");
+          writer.Flush();
+        }
+        Assert.IsTrue(connect.Wait(5000), "the client waits for the end of the list");
+        CollectionAssert.IsEmpty(client.GetDataModel());
+        client.CloseConnection();
+      } finally {
+        server.Stop();
+      }
+    }
+
+    [Test]
+    public void DisposeStopsTheServer()
+    {
+      Controller server = new Controller();
+      Assert.IsTrue(server.OpenSerialPort(m_device.PortName, true));
+
+      server.Dispose();
+
+      TcpListener again = new TcpListener(IPAddress.Any, 50001);
+      again.Start(); // fails while the disposed server still listens
+      again.Stop();
     }
   }
 }

@@ -453,7 +453,7 @@ class CShortcutKeyConfig
 
         try
         {
-            ret = (Enum)m_transList[str.ToLower()];
+            ret = (Enum)m_transList[(str ?? "").ToLower()];
         }
         catch (KeyNotFoundException e)
         {

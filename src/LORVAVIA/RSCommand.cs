@@ -123,9 +123,11 @@ namespace LORVAVIA
             Debug.Print("START {0}", new Object[] { "LORVAVIA::RSCommand::Load" });
 
             bool kill = false;
+            bool moved = false; // ReadElementContentAs〜 は次のノードまで読み進める
             do
             {
                 Debug.Print("  Type:{0} Name:{1} Value:{2}", new Object[]{ reader.NodeType , reader.Name, reader.Value});
+                moved = false;
 
                 switch (reader.NodeType)
                 {
@@ -133,10 +135,12 @@ namespace LORVAVIA
                         if (reader.Name == "Name")
                         {
                             m_name = reader.ReadElementContentAsString();
+                            moved = true;
                         }
                         else if (reader.Name == "Port")
                         {
                             m_outPort = reader.ReadElementContentAsInt();
+                            moved = true;
                             if (m_outPort == 0)
                             {
                                 Debug.Print("Obsolete out port setting. default to 0");
@@ -164,13 +168,15 @@ namespace LORVAVIA
                         else if (reader.Name == "Data")
                         {
                             reader.ReadElementContentAsBinHex(m_data, 0, m_data.Length);
+                            reader.ReadElementContentAsBinHex(new byte[m_data.Length], 0, m_data.Length); // 要素の残りを読み終えて次のノードへ
+                            moved = true;
                         }
                         break;
                     case XmlNodeType.EndElement:
                         if (reader.Name == "Command") kill = true;
                         break;
                 }
-            } while ((kill == false) && (reader.Read()));
+            } while ((kill == false) && (moved || reader.Read()));
 
             Debug.Print("END {0}", new Object[] { "LORVAVIA::RSCommand::Load" });
             return true;

@@ -186,7 +186,12 @@ namespace LORVAVIA
 
             this.CloseConnection();
 
-            client = new TcpClient(serverAddress, this.m_tcpPort);
+            try {
+                client = new TcpClient(serverAddress, this.m_tcpPort);
+            } catch (SocketException e) {
+                MessageBox.Show(String.Format("failed to connect server.\n{0}", e.Message));
+                return false;
+            }
             stream = client.GetStream();
             this.m_reader = new StreamReader(stream, Encoding.UTF8);
             this.m_writer = new StreamWriter(stream, Encoding.UTF8);
@@ -294,11 +299,13 @@ namespace LORVAVIA
         public bool Import(string fileName)
         {
             FileStream outFS = null;
-            outFS = new FileStream(fileName, FileMode.Open);
+            outFS = new FileStream(fileName, FileMode.Open, FileAccess.Read);
 
-            this.setCommandListXml(outFS, true);
-
-            outFS.Close();
+            try {
+                this.setCommandListXml(outFS, true);
+            } finally {
+                outFS.Close();
+            }
             return true;
         }
 
@@ -430,7 +437,7 @@ namespace LORVAVIA
                     if (0 < this.m_serialPort.BytesToRead) receive = this.m_serialPort.ReadExisting();
                     System.Threading.Thread.Sleep(1);
                 }
-                if (1000 <= cnt) {
+                if (!receive.Contains("O")) {
                     return false;
                 }
             } else if (this.IsClient()) {
@@ -460,6 +467,9 @@ namespace LORVAVIA
                     System.Diagnostics.Debug.WriteLine(System.DateTime.UtcNow + " "
                         + System.Reflection.MethodInfo.GetCurrentMethod().Name
                         + " end ReadLine : " + receive);
+                    if (receive == null) {
+                        return false;
+                    }
                     if (String.Equals(receive, Controller.NETREQ_END_LIST)) {
                         break;
                     }
@@ -641,6 +651,7 @@ namespace LORVAVIA
                     } catch (Exception e) {
                         System.Diagnostics.Debug.WriteLine("Caught exception in ProcessMessage LOOP\r\n" + e.Message + "\r\n" + e.StackTrace);
                     }
+                    client.Close();
                 }
             } catch (Exception e) {
                 System.Diagnostics.Debug.WriteLine("Caught exception in AcceptTcpClient Loop\r\n" + e.Message + "\r\n" + e.StackTrace);
@@ -742,7 +753,7 @@ namespace LORVAVIA
         private StreamWriter m_writer;
         private StreamReader m_reader;
 
-        public void DisposeManaged() { }
+        public void DisposeManaged() { this.CloseNetworkConnection(); }
 
         protected virtual void Dispose(bool bDisposing)
         {
