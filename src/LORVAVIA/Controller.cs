@@ -298,13 +298,13 @@ namespace LORVAVIA
 
         public bool Import(string fileName)
         {
-            FileStream outFS = null;
-            outFS = new FileStream(fileName, FileMode.Open, FileAccess.Read);
+            FileStream inFS = null;
+            inFS = new FileStream(fileName, FileMode.Open, FileAccess.Read);
 
             try {
-                this.setCommandListXml(outFS, true);
+                this.setCommandListXml(inFS, true);
             } finally {
-                outFS.Close();
+                inFS.Close();
             }
             return true;
         }
@@ -550,48 +550,48 @@ namespace LORVAVIA
         }
 
         public event OnConnectionChangeHandler OnConnectionChange;
-        protected void raise_OnConnectionChange(string value0, string value1)
+        protected void raise_OnConnectionChange(string portName, string remoteAddress)
         {
             OnConnectionChangeHandler ev = null;
             ev = this.OnConnectionChange;
             if (ev != null) {
-                ev.Invoke(value0, value1);
+                ev.Invoke(portName, remoteAddress);
             }
         }
         public event OnCommandSelectionChangeHandler OnCommandSelectionChange;
-        protected void raise_OnCommandSelectionChange(int value0)
+        protected void raise_OnCommandSelectionChange(int idx)
         {
             OnCommandSelectionChangeHandler ev = null;
             ev = this.OnCommandSelectionChange;
             if (ev != null) {
-                ev.Invoke(value0);
+                ev.Invoke(idx);
             }
         }
         public event OnOutPortSelectionChangeHandler OnOutPortSelectionChange;
-        protected void raise_OnOutPortSelectionChange(int value0)
+        protected void raise_OnOutPortSelectionChange(int idx)
         {
             OnOutPortSelectionChangeHandler ev = null;
             ev = this.OnOutPortSelectionChange;
             if (ev != null) {
-                ev.Invoke(value0);
+                ev.Invoke(idx);
             }
         }
         public event OnStatusTextChangeHandler OnStatusTextChange;
-        protected void raise_OnStatusTextChange(string value0)
+        protected void raise_OnStatusTextChange(string statusText)
         {
             OnStatusTextChangeHandler ev = null;
             ev = this.OnStatusTextChange;
             if (ev != null) {
-                ev.Invoke(value0);
+                ev.Invoke(statusText);
             }
         }
         public event OnClientRequestHandler OnClientRequest;
-        protected void raise_OnClientRequest(string value0)
+        protected void raise_OnClientRequest(string netReq)
         {
             OnClientRequestHandler ev = null;
             ev = this.OnClientRequest;
             if (ev != null) {
-                ev.Invoke(value0);
+                ev.Invoke(netReq);
             }
         }
 

@@ -9,7 +9,7 @@ namespace LORVAVIA
     class RSCommand
     {
         public static uint COMMAND_SIZE = 240;
-        Keys htl;
+        Keys m_shortcutKey;
 
         // メンバー変数/初期化
         byte[] m_data;
@@ -35,8 +35,8 @@ namespace LORVAVIA
 
         public Keys ShortcutKey
         {
-            get { return htl; }
-            set { htl = value; }
+            get { return m_shortcutKey; }
+            set { m_shortcutKey = value; }
         }
 
         public byte[] Get()
@@ -122,7 +122,7 @@ namespace LORVAVIA
             if (reader.Name != "Command") return false;
             Debug.Print("START {0}", new Object[] { "LORVAVIA::RSCommand::Load" });
 
-            bool kill = false;
+            bool endOfCommand = false;
             bool moved = false; // ReadElementContentAs〜 は次のノードまで読み進める
             do
             {
@@ -173,10 +173,10 @@ namespace LORVAVIA
                         }
                         break;
                     case XmlNodeType.EndElement:
-                        if (reader.Name == "Command") kill = true;
+                        if (reader.Name == "Command") endOfCommand = true;
                         break;
                 }
-            } while ((kill == false) && (moved || reader.Read()));
+            } while ((endOfCommand == false) && (moved || reader.Read()));
 
             Debug.Print("END {0}", new Object[] { "LORVAVIA::RSCommand::Load" });
             return true;
