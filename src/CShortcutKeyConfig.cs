@@ -275,7 +275,7 @@ class CShortcutKeyConfig
     internal Keys ToKeys(bool bAlt, bool bCtrl, bool bShift, string keyName)
     {
         Keys ret;
-        ret = (Keys)TranslateKeyCode(keyName);
+        ret = TranslateKeyCode(keyName);
         if (bAlt) { ret = ret | Keys.Alt; }
         if (bCtrl) { ret = ret | Keys.Control; }
         if (bShift) { ret = ret | Keys.Shift; }
@@ -447,18 +447,18 @@ class CShortcutKeyConfig
         m_transList.Add("numpad8", Keys.NumPad8);
         m_transList.Add("numpad9", Keys.NumPad9);
     }
-    private Enum TranslateKeyCode(string str)
+    private Keys TranslateKeyCode(string str)
     {
-        Enum ret;
+        Keys ret;
 
         try
         {
-            ret = (Enum)m_transList[(str ?? "").ToLower()];
+            ret = m_transList[(str ?? "").ToLower()];
         }
         catch (KeyNotFoundException e)
         {
             Debug.WriteLine(e.Message);
-            ret = (Enum)Keys.None;
+            ret = Keys.None;
         }
         return ret;
     }

@@ -391,31 +391,14 @@ namespace IxmeLin
 			model = m_controller.GetDataModel();
 			textName.Text = model[idx].GetName();
 			SetOutPort(model[idx].GetOutPort());
-            int i_alt;
-            int i_ctrl;
-            int i_shift;
-            if ((int)(model[idx].ShortcutKey & Keys.Alt) != 0)
-                i_alt = 1;
-            else
-                i_alt = 0;
-            if ((int)(model[idx].ShortcutKey & Keys.Control) != 0)
-                i_ctrl = 1;
-            else
-                i_ctrl = 0;
-            if ((int)(model[idx].ShortcutKey & Keys.Shift) != 0)
-                i_shift = 1;
-            else
-                i_shift = 0;
-
-
             this.chkListModifier.SetItemChecked(
-                chkListModifier.Items.IndexOf("Alt"), i_alt!=0
+                chkListModifier.Items.IndexOf("Alt"), (model[idx].ShortcutKey & Keys.Alt) != 0
                 );
             this.chkListModifier.SetItemChecked(
-                chkListModifier.Items.IndexOf("Ctrl"), i_ctrl!=0
+                chkListModifier.Items.IndexOf("Ctrl"), (model[idx].ShortcutKey & Keys.Control) != 0
                 );
             this.chkListModifier.SetItemChecked(
-                chkListModifier.Items.IndexOf("Shift"), i_shift!=0
+                chkListModifier.Items.IndexOf("Shift"), (model[idx].ShortcutKey & Keys.Shift) != 0
                 );
 
 
@@ -475,7 +458,7 @@ namespace IxmeLin
 
             model[m_commandIdx].ShortcutKey = m_controller.ToKeys(
                     alt, ctrl, shift,
-                    ((this.comboKey).Text)
+                    this.comboKey.Text
             );
 
 			DialogResult = DialogResult.OK;

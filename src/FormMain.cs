@@ -547,7 +547,7 @@ namespace IxmeLin {
       cmd = new RSCommand();
       port.ReadTimeout = 1000;
       try {
-        for (i = 0; i < 240; i++) {
+        for (i = 0; i < RSCommand.COMMAND_SIZE; i++) {
           data = port.ReadByte();
           Debug.WriteLine("[" + i + "] " + data);
           if (data < 0) {
@@ -686,11 +686,7 @@ namespace IxmeLin {
 
     private void OnConnectionChange(string portName, string remoteAddress)
     {
-      object[] param = null;
-      param = new object[2];
-      param[0] = portName;
-      param[1] = remoteAddress;
-      this.BeginInvoke(new OnConnectionChangeHandler(OnConnectionChangeInMain), param);
+      this.BeginInvoke(new OnConnectionChangeHandler(OnConnectionChangeInMain), portName, remoteAddress);
     }
 
     private void OnCommandSelectionChange(int idx)
@@ -717,10 +713,7 @@ namespace IxmeLin {
 
     private void OnClientRequest(string netReq)
     {
-      object[] param = null;
-      param = new object[1];
-      param[0] = netReq;
-      this.BeginInvoke(new OnClientRequestHandler(ClientRequestInMain), param);
+      this.BeginInvoke(new OnClientRequestHandler(ClientRequestInMain), netReq);
     }
 
     private void listData_MouseMove(object sender, System.Windows.Forms.MouseEventArgs e)
@@ -731,12 +724,10 @@ namespace IxmeLin {
       DataModel dm = null;
       ListBox.SelectedObjectCollection col = null;
 
-      Enum eff = null;
-
       if (e.Button == MouseButtons.Left) {
         col = listData.SelectedItems;
         if (0 < col.Count) {
-          eff = (Enum)listData.DoDragDrop(listData.SelectedItems, DragDropEffects.All);
+          listData.DoDragDrop(listData.SelectedItems, DragDropEffects.All);
         }
         return;
       }

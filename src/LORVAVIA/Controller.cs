@@ -46,7 +46,6 @@ namespace LORVAVIA
                 }
 
                 XmlTextReader reader = null;
-                FileNotFoundException exception = null;
                 foreach (string path in pathList) {
                     filename = path;
                     try {
@@ -59,8 +58,7 @@ namespace LORVAVIA
                         reader.Close();
                         break;
                     } catch (FileNotFoundException e) {
-                        exception = e;
-                        System.Diagnostics.Debug.WriteLine(exception.Message);
+                        System.Diagnostics.Debug.WriteLine(e.Message);
                     }
                 }
             }
@@ -103,9 +101,6 @@ namespace LORVAVIA
 
         public bool OpenSerialPort(string portName, bool acceptConnection)
         {
-            ArgumentException argE = null;
-            IOException ioE = null;
-
             this.CloseConnection();
 
             System.Diagnostics.Debug.WriteLine("portName " + this.m_serialPort.PortName + "->" + portName);
@@ -135,12 +130,10 @@ namespace LORVAVIA
             try {
                 this.m_serialPort.Open();
             } catch (IOException e) {
-                ioE = e;
-                MessageBox.Show(String.Format("failed to open port.\n{0}", ioE.Message));
+                MessageBox.Show(String.Format("failed to open port.\n{0}", e.Message));
                 return false;
             } catch (ArgumentException e) {
-                argE = e;
-                MessageBox.Show(String.Format("failed to open port.\n{0}", argE.Message));
+                MessageBox.Show(String.Format("failed to open port.\n{0}", e.Message));
                 return false;
             }
 
@@ -372,7 +365,7 @@ namespace LORVAVIA
                 if (0 < this.m_serialPort.BytesToRead) receive = this.m_serialPort.ReadExisting();
                 System.Threading.Thread.Sleep(1);
             }
-            Debug.Print("[{0}]ret {1} cnt {2}", (int) 0x1e0, receive, cnt);
+            Debug.Print("[{0}]ret {1} cnt {2}", 0x1e0, receive, cnt);
 
             int iOutPort = outPort;
             if (iOutPort == 0) {
@@ -391,9 +384,9 @@ namespace LORVAVIA
                 if (0 < this.m_serialPort.BytesToRead) receive = this.m_serialPort.ReadExisting();
                 System.Threading.Thread.Sleep(1);
             }
-            Debug.Print("[{0}]ret {1} cnt {2}", (int) 0x1f6, receive, cnt);
+            Debug.Print("[{0}]ret {1} cnt {2}", 0x1f6, receive, cnt);
 
-            this.m_serialPort.Write(com.Get(), 0, 0xf0);
+            this.m_serialPort.Write(com.Get(), 0, (int)RSCommand.COMMAND_SIZE);
 
             receive = "";
             cnt = 0;
@@ -405,7 +398,7 @@ namespace LORVAVIA
                 Debug.Print(receive + cnt);
                 System.Threading.Thread.Sleep(1);
             }
-            Debug.Print("[{0}]ret {1} cnt {2}", (int) 0x20a, receive, cnt);
+            Debug.Print("[{0}]ret {1} cnt {2}", 0x20a, receive, cnt);
             return true;
         }
 
@@ -511,13 +504,13 @@ namespace LORVAVIA
 
             if (String.Equals(reqs[0], Controller.NETREQ_LIST)) {
                 MemoryStream stream = this.getCommandListXml();
-                System.IO.TextReader reader = new System.IO.StreamReader(stream);
+                System.IO.StreamReader reader = new System.IO.StreamReader(stream);
                 string strLine = null;
                 do {
                     strLine = reader.ReadLine();
                     this.m_writer.WriteLine(strLine);
                     this.m_writer.Flush();
-                } while (!((System.IO.StreamReader)reader).EndOfStream);
+                } while (!reader.EndOfStream);
                 this.m_writer.WriteLine(Controller.NETREQ_END_LIST);
                 this.m_writer.Flush();
             } else if (String.Equals(reqs[0], Controller.NETREQ_LED)) {

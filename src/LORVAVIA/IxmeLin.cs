@@ -22,7 +22,7 @@ namespace LORVAVIA
             {
                 controller.setSerialPort("COM16");
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 Debug.WriteLine("COM PORT BAD.");
             }

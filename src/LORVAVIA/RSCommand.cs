@@ -41,15 +41,12 @@ namespace LORVAVIA
 
         public byte[] Get()
         {
-            byte[] got = m_data;
-            return got;
+            return m_data;
         }
 
         public string GetName()
         {
-            string buf;
-            buf = m_name;
-            return buf;
+            return m_name;
         }
 
         public void SetName(string name)
@@ -74,10 +71,7 @@ namespace LORVAVIA
 
         public string GetDetailString()
         {
-            string got = null;
-            got = m_name;
-
-            return got;
+            return m_name;
         }
 
         public bool Save(XmlTextWriter writer)
@@ -120,13 +114,13 @@ namespace LORVAVIA
         public bool Load(XmlReader reader)
         {
             if (reader.Name != "Command") return false;
-            Debug.Print("START {0}", new Object[] { "LORVAVIA::RSCommand::Load" });
+            Debug.Print("START {0}", "LORVAVIA::RSCommand::Load");
 
             bool endOfCommand = false;
             bool moved = false; // ReadElementContentAs〜 は次のノードまで読み進める
             do
             {
-                Debug.Print("  Type:{0} Name:{1} Value:{2}", new Object[]{ reader.NodeType , reader.Name, reader.Value});
+                Debug.Print("  Type:{0} Name:{1} Value:{2}", reader.NodeType, reader.Name, reader.Value);
                 moved = false;
 
                 switch (reader.NodeType)
@@ -178,7 +172,7 @@ namespace LORVAVIA
                 }
             } while ((endOfCommand == false) && (moved || reader.Read()));
 
-            Debug.Print("END {0}", new Object[] { "LORVAVIA::RSCommand::Load" });
+            Debug.Print("END {0}", "LORVAVIA::RSCommand::Load");
             return true;
         }
     }
