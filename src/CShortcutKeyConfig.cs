@@ -110,7 +110,6 @@ class CShortcutKeyConfig
     public static Keys translate(string keyName)
     {
         if (keyName.Equals("backspace", StringComparison.OrdinalIgnoreCase)) { return Keys.Back; }
-        if (keyName.Equals("backspace", StringComparison.OrdinalIgnoreCase)) { return Keys.Back; }
         if (keyName.Equals("bs", StringComparison.OrdinalIgnoreCase)) { return Keys.Back; }
         if (keyName.Equals("back", StringComparison.OrdinalIgnoreCase)) { return Keys.Back; }
         if (keyName.Equals("↑", StringComparison.OrdinalIgnoreCase)) { return Keys.Up; }
